@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace FrequencyConverterMonitor
+{
+    /// <summary>
+    /// How a parameter's value is interpreted and displayed.
+    /// </summary>
+    public enum ParamType
+    {
+        Value,
+        List,
+        List2,
+        BitList,
+    }
+}

@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace FrequencyConverterMonitor
+{
+    /// <summary>
+    /// Логика взаимодействия для InputParamWindow.xaml
+    /// </summary>
+    public partial class InputParamWindow : Window
+    {
+        DeviceInfo _device;
+        SlideParam _param;
+
+        public InputParamWindow()
+        {
+            InitializeComponent();
+        }
+
+        public bool ShowDialog(DeviceInfo device, SlideParam param)
+        {
+            _device = device;
+            _param = param;
+
+            // Set before ShowDialog so CenterOwner centres the dialog over the device's main
+            // window.
+            Owner = device.MainWindow;
+            pName.Text = param.Caption;
+
+            nupValue.LoadFromParamInfo(param);
+            nupValue.Value = param.DoubleValue;
+
+            ShowDialog();
+
+            return true;
+        }
+
+        private void bOk_Click(object sender, RoutedEventArgs e)
+        {
+            if (!nupValue.Value.HasValue)
+            {
+                MessageBox.Show(this, "Введите значение!");
+                return;
+            }
+
+            double val = nupValue.Value.Value;
+            // A null ModbusValue is written as 0; otherwise only the low 16 bits fit the register,
+            // e.g. 0x12345 becomes 0x2345.
+            ushort mval = (ushort)(_param.ModbusValue.GetValueOrDefault() & 0xffff);
+
+            // A failed write leaves the dialog open for retry or cancel.
+            if(_device.WriteParamValue((int)_param.WriteModbusFunction, (int)_param.RegNumber, mval))
+            {
+                DialogResult = true;
+                Close();
+            }
+            else
+                MessageBox.Show(this, "Ошибка записи значения", "", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+}
