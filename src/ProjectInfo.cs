@@ -110,6 +110,10 @@ namespace FrequencyConverterMonitor
                             {
                                 di.Hide();
                             }
+                            if (isShowSetting)
+                            {
+                                di.ShowSettings();
+                            }
                         }
                     }
                     catch

@@ -57,6 +57,7 @@ namespace FrequencyConverterMonitor
                 try
                 {
                     _port = new SerialPort(_settings.Port, _settings.Speed, _settings.Parity, _settings.DataBits, _settings.StopBits);
+                    _port.Handshake = _settings.HandShake;
                     // A read or write waiting longer than 2 seconds throws TimeoutException. The
                     // catch in the caller then closes the port.
                     _port.ReadTimeout = 2000;
