@@ -1,7 +1,6 @@
 namespace FrequencyConverterMonitor
 {
     #region Using directives
-    using Log;
     using System;
     using System.Globalization;
     using System.IO.Ports;

@@ -7,7 +7,7 @@ namespace FrequencyConverterMonitor
     /// </summary>
     public enum ParamType
     {
-        Value,
+        Numeric,
         List,
         List2,
         BitList,
