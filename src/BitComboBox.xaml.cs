@@ -9,20 +9,20 @@ namespace FrequencyConverterMonitor
     /// <summary>
     /// Editor of a bit-list parameter: one check box per bit, the closed box shows the value.
     /// </summary>
-    public partial class BitComboBox : UserControl
+    public partial class BitComboBox : ComboBox
     {
-        public ObservableCollection<SelectableObject> ItemsSource { get; } = new ObservableCollection<SelectableObject>();
+        public new ObservableCollection<SelectableObject> ItemsSource { get; } = new ObservableCollection<SelectableObject>();
 
         /// <summary>
         /// Raised when a bit is ticked or unticked.
         /// </summary>
-        public event EventHandler SelectionChanged;
+        public new event EventHandler SelectionChanged;
 
         public BitComboBox()
         {
             InitializeComponent();
             ItemsSource.CollectionChanged += ItemsSource_CollectionChanged;
-            cbBits.ItemsSource = ItemsSource;
+            base.ItemsSource = ItemsSource;
             ShowValue();
         }
 
@@ -54,7 +54,7 @@ namespace FrequencyConverterMonitor
 
         private void ShowValue()
         {
-            cbBits.Text = Value.ToString();
+            Text = Value.ToString();
         }
 
         private void ItemsSource_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -77,11 +77,12 @@ namespace FrequencyConverterMonitor
         /// <summary>
         /// Items are ticked, not selected; a selected row would replace the value text.
         /// </summary>
-        private void cbBits_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        protected override void OnSelectionChanged(SelectionChangedEventArgs e)
         {
-            if (cbBits.SelectedIndex >= 0)
+            base.OnSelectionChanged(e);
+            if (SelectedIndex >= 0)
             {
-                cbBits.SelectedIndex = -1;
+                SelectedIndex = -1;
                 ShowValue();
             }
         }
