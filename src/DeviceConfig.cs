@@ -66,8 +66,7 @@ namespace FrequencyConverterMonitor
 
         /// <summary>
         /// Templates without a file name compare by Name; otherwise they compare by FileName alone.
-        /// GetHashCode combines Name and FileName, so two configs with the same FileName but
-        /// different Names are Equal yet may hash differently.
+        /// GetHashCode hashes the same text with the same case rule, so equal configs hash equally.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -92,7 +91,7 @@ namespace FrequencyConverterMonitor
 
         public override int GetHashCode()
         {
-            return (Name + "$" + FileName).GetHashCode();
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(string.IsNullOrEmpty(FileName) ? Name ?? "" : FileName);
         }
 
         public bool Load(XmlElement xml)

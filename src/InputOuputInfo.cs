@@ -199,7 +199,10 @@ namespace FrequencyConverterMonitor
             {
                 this.K = XmlHelper.GetDouble(xml, "k");
             }
-            this.Unit = xml.GetAttribute("unit");
+            if (xml.HasAttribute("unit"))
+            {
+                this.Unit = xml.GetAttribute("unit");
+            }
             this.MaxParamName = xml.GetAttribute("maxParam");
             this.MinParamName = xml.GetAttribute("minParam");
             this.KParamName = xml.GetAttribute("kParam");

@@ -149,8 +149,8 @@ namespace FrequencyConverterMonitor
         }
 
         /// <summary>
-        /// The new settings are applied to the live port before the file is written. Any failure,
-        /// including a failed apply, is swallowed, so the file may stay unchanged.
+        /// The new settings are applied to the live port before the file is written. A failure is
+        /// shown to the user, and the file then stays unchanged.
         /// </summary>
         private void SavePortSetting()
         {
@@ -162,8 +162,9 @@ namespace FrequencyConverterMonitor
                 _comPort.SetSettings(_portSettings);
                 doc.Save(_comPortSetttingFileName);
             }
-            catch
+            catch (Exception e)
             {
+                MessageBox.Show(this, "Ошибка сохранения настроек порта:\r\n" + e.Message, "Ошибка", MessageBoxButton.OK);
             }
         }
 

@@ -137,7 +137,7 @@ namespace FrequencyConverterMonitor
         }
 
         /// <summary>
-        /// Set while a handler rewrites the text, so the TextChanged it raises does not parse the
+        /// Set while the code rewrites the text, so the TextChanged it raises does not parse the
         /// value a second time.
         /// </summary>
         private bool _inTextChange = false;
@@ -183,7 +183,15 @@ namespace FrequencyConverterMonitor
             // to the same number is left as typed.
             if (_value != ptext)
             {
-                tbValue.Text = svalue;
+                try
+                {
+                    _inTextChange = true;
+                    tbValue.Text = svalue;
+                }
+                finally
+                {
+                    _inTextChange = false;
+                }
             }
             if (_value < _minValue || _value > _maxValue)
             {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Windows;
 using System.Xml;
 
 namespace FrequencyConverterMonitor
@@ -56,8 +57,10 @@ namespace FrequencyConverterMonitor
                 }
                 doc.Save(FileName);
             }
-            catch
-            { }
+            catch (System.Exception e)
+            {
+                MessageBox.Show("Ошибка сохранения проекта:\r\n" + e.Message, "Ошибка", MessageBoxButton.OK);
+            }
         }
 
         /// <summary>

@@ -28,7 +28,8 @@ namespace FrequencyConverterMonitor
                 HandShake = HandShake,
                 Parity = Parity,
                 StopBits = StopBits,
-                DataBits = DataBits
+                DataBits = DataBits,
+                UseLog = UseLog
             };
         }
         /// <summary>
@@ -53,7 +54,10 @@ namespace FrequencyConverterMonitor
         {
             try
             {
-                Port = xml.GetAttribute("Port");
+                if (xml.HasAttribute("Port"))
+                {
+                    Port = xml.GetAttribute("Port");
+                }
             }
             catch { }
             try

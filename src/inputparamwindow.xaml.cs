@@ -30,9 +30,7 @@ namespace FrequencyConverterMonitor
             nupValue.LoadFromParamInfo(param);
             nupValue.Value = param.DoubleValue;
 
-            ShowDialog();
-
-            return true;
+            return ShowDialog() == true;
         }
 
         private void bOk_Click(object sender, RoutedEventArgs e)
@@ -44,9 +42,8 @@ namespace FrequencyConverterMonitor
             }
 
             double val = nupValue.Value.Value;
-            // A null ModbusValue is written as 0; otherwise only the low 16 bits fit the register,
-            // e.g. 0x12345 becomes 0x2345.
-            ushort mval = (ushort)(_param.ModbusValue.GetValueOrDefault() & 0xffff);
+            // Only the low 16 bits of the raw value fit the register, e.g. 0x12345 becomes 0x2345.
+            ushort mval = (ushort)(nupValue.ToModbusValue(val).Value & 0xffff);
 
             // A failed write leaves the dialog open for retry or cancel.
             if(_device.WriteParamValue((int)_param.WriteModbusFunction, (int)_param.RegNumber, mval))
