@@ -88,7 +88,7 @@ namespace FrequencyConverterMonitor
                         combobox.ItemsSource.Add(new SelectableObject(v));
                     }
                     combobox.Tag = p;
-                    combobox.SelectionChanged += Editor_SelectionChanged1;
+                    combobox.SelectionChanged += BitEditor_SelectionChanged;
                     combobox.TextInput += Editor_TextInput;
                     combobox.Margin = new Thickness(1);
                     borderValue.Child = combobox;
@@ -139,7 +139,7 @@ namespace FrequencyConverterMonitor
             GroupButton_Click(null, null);
             _isUpdate = false;
         }
-        private void Editor_SelectionChanged1(object sender, EventArgs e)
+        private void BitEditor_SelectionChanged(object sender, EventArgs e)
         {
             if (_isUpdate)
                 return;
