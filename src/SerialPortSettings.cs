@@ -11,7 +11,7 @@ namespace FrequencyConverterMonitor
     /// </summary>
     public class SerialPortSettings
     {
-        private string _host = "COM1";
+        private string _port = "COM1";
         private int _speed = 9600;
         private Parity _parity ;
         private StopBits _stopBits = StopBits.Two;
@@ -110,11 +110,11 @@ namespace FrequencyConverterMonitor
         {
             get
             {
-                return _host;
+                return _port;
             }
             set
             {
-                _host = value;
+                _port = value;
             }
         }
         [XmlAttribute]
@@ -190,7 +190,7 @@ namespace FrequencyConverterMonitor
                 { 
                     _dataBits = 8,
                      _handShake = Handshake.None,
-                     _host = "COM1",
+                     _port = "COM1",
                      _parity = Parity.None,
                      _speed = 9600,
                      _stopBits = StopBits.Two
