@@ -763,7 +763,7 @@ namespace FrequencyConverterMonitor
 			}
             if (xml.HasAttribute("noWriteValue"))
             {
-                this.NoWriteValue=(uint?)XmlHelper.GetInt(xml,"noWriteValue");
+                this.NoWriteValue=XmlHelper.GetInt(xml,"noWriteValue");
             }
             if (xml.HasAttribute("groupCount"))
             {

@@ -263,8 +263,7 @@ namespace FrequencyConverterMonitor
             }
             for (int i = 0; i < leng; i++)
             {
-                var val = data[i];
-                strData.Append(((int)val).ToString("X2"));
+                strData.Append(data[i].ToString("X2"));
             }
             return strData.ToString();
         }

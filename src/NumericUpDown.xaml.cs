@@ -103,7 +103,7 @@ namespace FrequencyConverterMonitor
         public string FormatValue(double? v)
         {
             if (v == null || double.IsNaN(v.Value))return "";
-            return ((double)v).ToString(FormatString)+"";
+            return v.Value.ToString(FormatString);
         }
 
         /// <summary>
